@@ -37,10 +37,9 @@ public static class ExampleHost
             Console.WriteLine(CorrectLinks(data, WebDialogResult.OK));
         else
             Console.WriteLine(Cancel(data, args[2]));
-        var graph = PXGraph.CreateInstance<MBBankFeedApplicationListProcess>();
-        Print(new PXSelect<MBBankFeedApplication>(graph).Select().RowCast<MBBankFeedApplication>());
-        Print(new PXSelect<MBBankFeedApplicationDetail>(graph).Select().RowCast<MBBankFeedApplicationDetail>());
-        Print(new PXSelect<MBBankFeedSubscription>(graph).Select().RowCast<MBBankFeedSubscription>());
+        Print<MBBankFeedApplication>();
+        Print<MBBankFeedApplicationDetail>();
+        Print<MBBankFeedSubscription>();
     }
 
     public static HostData Load(string path) => JsonConvert.DeserializeObject<HostData>(File.ReadAllText(path));
@@ -103,9 +102,12 @@ public static class ExampleHost
         }
     }
 
-    private static void Print<T>(IEnumerable<T> rows)
+    public static List<T> Rows<T>() where T : class, IBqlTable, new() =>
+        new PXSelect<T>(PXGraph.CreateInstance<MBBankFeedApplicationListProcess>()).Select().RowCast<T>().ToList();
+
+    private static void Print<T>() where T : class, IBqlTable, new()
     {
-        foreach (var row in rows)
+        foreach (var row in Rows<T>())
             Console.WriteLine(typeof(T).Name + " " + JsonConvert.SerializeObject(row));
     }
 }

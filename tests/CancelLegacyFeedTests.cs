@@ -20,7 +20,7 @@ public class CancelLegacyFeedTests : HostTest
         Assert.Equal("Completed", ExampleHost.Cancel(Data, "CAN-1"));
         Assert.Equal("Bank Feed Cancelled", FeedStatus("APP-C1"));
         Assert.False(Data.Gateway.Subscriptions.Single().Active);
-        Assert.False(Rows<MBBankFeedSubscription>().Single().Active);
+        Assert.False(ExampleHost.Rows<MBBankFeedSubscription>().Single().Active);
     }
 
     [Fact]
@@ -50,7 +50,7 @@ public class CancelLegacyFeedTests : HostTest
 
         Assert.Equal("Could not find any application details for APP-GONE to cancel feed.", ExampleHost.Cancel(Data, "CAN-U"));
         Assert.StartsWith("Our system could not find your CAF file.", ExampleHost.Cancel(Data, "CAN-X"));
-        Assert.True(Rows<MBBankFeedSubscription>().Single().Active);
+        Assert.True(ExampleHost.Rows<MBBankFeedSubscription>().Single().Active);
     }
 
     [Fact]

@@ -24,8 +24,8 @@ public class CorrectLinksTests : HostTest
             "REF-NZ APP-NZ FEED-NZ F 5 1",
             "REF-PROD APP-PROD FEED-PROD O 1 1",
             "REF-NONE   P 1 ",
-        }, Rows<MBBankFeedApplication>().Where(a => a.RefNbr.StartsWith("REF")).Select(a => $"{a.RefNbr} {a.ApplicationID} {a.FeedID} {a.Result} {a.StatusID} {a.ExternalStatusMessageID}"));
-        var details = Rows<MBBankFeedApplicationDetail>().ToDictionary(d => d.ID);
+        }, ExampleHost.Rows<MBBankFeedApplication>().Where(a => a.RefNbr.StartsWith("REF")).Select(a => $"{a.RefNbr} {a.ApplicationID} {a.FeedID} {a.Result} {a.StatusID} {a.ExternalStatusMessageID}"));
+        var details = ExampleHost.Rows<MBBankFeedApplicationDetail>().ToDictionary(d => d.ID);
         Assert.Equal(new int?[] { 1, 2, 3, 4, 5, 6 }, details.Keys.Order());
         Assert.Equal(("Operating", "Sydney"), (details[2].AccountName, details[2].BranchName));
         Assert.Equal(256, Convert.FromBase64String(details[2].AccountNumber).Length);
@@ -40,8 +40,8 @@ public class CorrectLinksTests : HostTest
         Start();
         ExampleHost.CorrectLinks(Data, WebDialogResult.Cancel);
 
-        Assert.All(Rows<MBBankFeedApplication>().Where(a => a.RefNbr.StartsWith("REF")), a => Assert.Null(a.ApplicationID));
-        Assert.Equal("Old name", Rows<MBBankFeedApplicationDetail>().Single().AccountName);
+        Assert.All(ExampleHost.Rows<MBBankFeedApplication>().Where(a => a.RefNbr.StartsWith("REF")), a => Assert.Null(a.ApplicationID));
+        Assert.Equal("Old name", ExampleHost.Rows<MBBankFeedApplicationDetail>().Single().AccountName);
     }
 
     [Fact]

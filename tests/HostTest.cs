@@ -1,11 +1,7 @@
 using Microsoft.AspNetCore.Builder;
-using PX.Data;
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using VALNEVIK.AdvancedLive.Objects.CA;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,9 +26,6 @@ public abstract class HostTest : IDisposable
         Environment.SetEnvironmentVariable("BankFeedGatewayUrl", url);
         return url;
     }
-
-    protected static List<T> Rows<T>() where T : class, IBqlTable, new() =>
-        new PXSelect<T>(PXGraph.CreateInstance<MBBankFeedApplicationListProcess>()).Select().RowCast<T>().ToList();
 
     public void Dispose() => _gateway?.StopAsync().GetAwaiter().GetResult();
 }
