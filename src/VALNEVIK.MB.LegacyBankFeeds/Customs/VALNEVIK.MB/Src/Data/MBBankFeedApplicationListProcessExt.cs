@@ -91,7 +91,7 @@ namespace VALNEVIK.MB.LegacyBankFeeds.DAC
                 var institution = Institutions.FirstOrDefault(x => x.Id == unlinkedApplication.FinancialInstitutionID);
                 ApplicationDetail matchedApplication = null;
 
-                if (institution.AccountType.Equals("BankFeed Credit Card Account", StringComparison.InvariantCulture))
+                if (institution != null && institution.AccountType.Equals("BankFeed Credit Card Account", StringComparison.InvariantCulture))
                 {
                     var _usrFourDigits = unlinkedAppExt.UsrFourDigits;
                     matchedApplication = SearchAPIApplication(apiApplications, unlinkedApplication.FinancialInstitutionID, "CR", _usrFourDigits);
