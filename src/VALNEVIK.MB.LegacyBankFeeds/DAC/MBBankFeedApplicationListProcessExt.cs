@@ -93,8 +93,7 @@ namespace VALNEVIK.MB.LegacyBankFeeds.DAC
 
                 if (institution != null && institution.AccountType.Equals("BankFeed Credit Card Account", StringComparison.InvariantCulture))
                 {
-                    var _usrFourDigits = unlinkedAppExt.UsrFourDigits;
-                    matchedApplication = SearchAPIApplication(apiApplications, unlinkedApplication.FinancialInstitutionID, "CR", _usrFourDigits);
+                    matchedApplication = SearchAPIApplication(apiApplications, unlinkedApplication.FinancialInstitutionID, "CR", unlinkedAppExt.UsrFourDigits);
                 }
                 else
                 {
@@ -123,9 +122,7 @@ namespace VALNEVIK.MB.LegacyBankFeeds.DAC
                     {
                         try
                         {
-                            var (pMethodJurisdiction, pExtractedAccountNumber) = ExtractAccountNumberFromRemittanceSettings(graph, unlinkedApplication);
-                            var jurisdiction = pMethodJurisdiction;
-                            var extractedAccountNumber = pExtractedAccountNumber;
+                            var (jurisdiction, extractedAccountNumber) = ExtractAccountNumberFromRemittanceSettings(graph, unlinkedApplication);
 
                             if (string.IsNullOrWhiteSpace(jurisdiction))
                             {
@@ -465,7 +462,7 @@ Clik OK";
             }
 
             // Gets the user key from the id
-            var mbcaUser = (MBCABankFeedUser)new PXSelect<MBCABankFeedUser, Where<MBCABankFeedUser.userID, Equal<Required<MBCABankFeedUser.userID>>>>(Base)
+            var mbcaUser = new PXSelect<MBCABankFeedUser, Where<MBCABankFeedUser.userID, Equal<Required<MBCABankFeedUser.userID>>>>(Base)
                 .SelectSingle(userId);
             return mbcaUser == null ? string.Empty : mbcaUser.UserKey;
         }
