@@ -171,16 +171,16 @@ namespace VALNEVIK.CR.Objects.Extensions
                 ProductHeaderNeeded = false
             };
 
-            var removeAppUrl = new HttpRequestMessage(HttpMethod.Delete,
+            var removeAppRequest = new HttpRequestMessage(HttpMethod.Delete,
                     $"{config.Url}/service-assets/{request.AssetId}/services/{request.FeedId}");
 
-            _logger.Info("Delete Application Request Url {Url}", removeAppUrl.RequestUri.AbsoluteUri);
+            _logger.Info("Delete Application Request Url {Url}", removeAppRequest.RequestUri.AbsoluteUri);
 
-            removeAppUrl.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokenString);
+            removeAppRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokenString);
 
             var httpClient = HttpClientFactory.CreateClient();
 
-            var removeAppResponse = await httpClient.SendAsync(removeAppUrl).ConfigureAwait(false);
+            var removeAppResponse = await httpClient.SendAsync(removeAppRequest).ConfigureAwait(false);
 
             HandleResponse(removeAppResponse);
 
