@@ -79,8 +79,8 @@ namespace VALNEVIK.MB.LegacyBankFeeds.DAC
 
         private static void FixMissingLinks(MBBankFeedApplicationListProcess graph, IEnumerable<MBBankFeedApplication> unlinkedApplications, IEnumerable<ApplicationDetail> apiApplications)
         {
-            var Institutions = graph.BankFeedApplicationService.GetFinancialInstitutions();
-            if (Institutions == null || Institutions.Count() == 0)
+            var institutions = graph.BankFeedApplicationService.GetFinancialInstitutions();
+            if (institutions == null || institutions.Count() == 0)
             {
                 throw new PXException("No Financial Institutions found in the system");
             }
@@ -88,7 +88,7 @@ namespace VALNEVIK.MB.LegacyBankFeeds.DAC
             foreach (var unlinkedApplication in unlinkedApplications)
             {
                 var unlinkedAppExt = unlinkedApplication.GetExtension<MBBankFeedApplicationExt>();
-                var institution = Institutions.FirstOrDefault(x => x.Id == unlinkedApplication.FinancialInstitutionID);
+                var institution = institutions.FirstOrDefault(x => x.Id == unlinkedApplication.FinancialInstitutionID);
                 ApplicationDetail matchedApplication = null;
 
                 if (institution != null && institution.AccountType.Equals("BankFeed Credit Card Account", StringComparison.InvariantCulture))
@@ -263,51 +263,51 @@ namespace VALNEVIK.MB.LegacyBankFeeds.DAC
                 Where<CashAccountPaymentMethodDetail.cashAccountID, Equal<Required<CashAccountPaymentMethodDetail.cashAccountID>>,
                   And<PaymentMethodDetail.useFor, Equal<PaymentMethodDetailUsage.useForCashAccount>>>>.Select(graph, unlinkedApplication.CashAccountID);
 
-            var BankAccountNumber = @"Account Number";
-            var BSB = @"BSB Number";
+            var bankAccountNumberDescr = @"Account Number";
+            var bsbDescr = @"BSB Number";
             var jurisdiction = string.Empty;
             var fullAccNumber = string.Empty;
             var bankBranchAccNumber = string.Empty;
             foreach (PXResult<CashAccountPaymentMethodDetail, PaymentMethodDetail> pmd in paymentMethodRecords)
             {
-                (CashAccountPaymentMethodDetail CashAccountPaymentMethodDetail, PaymentMethodDetail PaymentMethodDetail) = pmd;
-                if (CashAccountPaymentMethodDetail == null || PaymentMethodDetail == null)
+                (CashAccountPaymentMethodDetail cashAccountPaymentMethodDetail, PaymentMethodDetail paymentMethodDetail) = pmd;
+                if (cashAccountPaymentMethodDetail == null || paymentMethodDetail == null)
                 {
                     continue;
                 }
-                if (CashAccountPaymentMethodDetail.PaymentMethodID == null || PaymentMethodDetail.Descr == null)
+                if (cashAccountPaymentMethodDetail.PaymentMethodID == null || paymentMethodDetail.Descr == null)
                 {
                     continue;
                 }
-                if (!PaymentMethodDetail.Descr.Contains(BankAccountNumber, StringComparison.InvariantCulture) &&
-                    !PaymentMethodDetail.Descr.Contains(BSB, StringComparison.InvariantCulture))
+                if (!paymentMethodDetail.Descr.Contains(bankAccountNumberDescr, StringComparison.InvariantCulture) &&
+                    !paymentMethodDetail.Descr.Contains(bsbDescr, StringComparison.InvariantCulture))
                 {
                     continue;
                 }
 
                 // AU
-                if (CashAccountPaymentMethodDetail.PaymentMethodID.StartsWith("AU", StringComparison.InvariantCulture))
+                if (cashAccountPaymentMethodDetail.PaymentMethodID.StartsWith("AU", StringComparison.InvariantCulture))
                 {
                     jurisdiction = "AU";
-                    if (PaymentMethodDetail.Descr.Contains(BankAccountNumber, StringComparison.InvariantCulture))
+                    if (paymentMethodDetail.Descr.Contains(bankAccountNumberDescr, StringComparison.InvariantCulture))
                     {
-                        fullAccNumber = CashAccountPaymentMethodDetail.DetailValue.Trim();
+                        fullAccNumber = cashAccountPaymentMethodDetail.DetailValue.Trim();
                     }
-                    else if (PaymentMethodDetail.Descr.Contains(BSB, StringComparison.InvariantCulture))
+                    else if (paymentMethodDetail.Descr.Contains(bsbDescr, StringComparison.InvariantCulture))
                     {
-                        if (CashAccountPaymentMethodDetail.DetailValue.Contains("-", StringComparison.InvariantCulture))
-                            bankBranchAccNumber = CashAccountPaymentMethodDetail.DetailValue.Trim().Replace("-", string.Empty);
+                        if (cashAccountPaymentMethodDetail.DetailValue.Contains("-", StringComparison.InvariantCulture))
+                            bankBranchAccNumber = cashAccountPaymentMethodDetail.DetailValue.Trim().Replace("-", string.Empty);
                         else
-                            bankBranchAccNumber = CashAccountPaymentMethodDetail.DetailValue.Trim();
+                            bankBranchAccNumber = cashAccountPaymentMethodDetail.DetailValue.Trim();
                     }
                 }
                 // NZ
-                else if (CashAccountPaymentMethodDetail.PaymentMethodID.StartsWith("NZ", StringComparison.InvariantCulture))
+                else if (cashAccountPaymentMethodDetail.PaymentMethodID.StartsWith("NZ", StringComparison.InvariantCulture))
                 {
                     jurisdiction = "NZ";
-                    if (PaymentMethodDetail.Descr.Contains(BankAccountNumber, StringComparison.InvariantCulture))
+                    if (paymentMethodDetail.Descr.Contains(bankAccountNumberDescr, StringComparison.InvariantCulture))
                     {
-                        fullAccNumber = Tools.Replace(CashAccountPaymentMethodDetail.DetailValue.Trim(), "-", string.Empty, StringComparison.InvariantCulture);
+                        fullAccNumber = Tools.Replace(cashAccountPaymentMethodDetail.DetailValue.Trim(), "-", string.Empty, StringComparison.InvariantCulture);
                         if (fullAccNumber.Length == 15) // pad the 2 digit suffix to 3 digits so the number becomes 16 chars long (13 + 3)
                         {
                             var transactionCode = fullAccNumber.Substring(13, 2).Trim();
